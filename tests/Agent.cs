@@ -72,7 +72,9 @@ namespace VeltaNix.Tests {
         public async Task<JsonElement> Sign(byte[] digest, string provider, string certIdB64, string pin) {
             var answer = Json(HttpMethod.Post, "/sign-hash", "{\"digestB64\":\"" + Convert.ToBase64String(digest) +
                 "\",\"docTitle\":\"Contrat\",\"provider\":\"" + provider + "\",\"certIdB64\":\"" + certIdB64 + "\"}");
-            Xdotool("search", "--sync", "--onlyvisible", "--name", "TelreVik Connect — signature par carte d'identité");
+            // The dialog's title, "TelreVik Connect — signature par carte d'identité": xdotool matches
+            // WM_NAME, where Mono writes the UTF-8 bytes as Latin-1, so the pattern keeps to ASCII.
+            Xdotool("search", "--sync", "--onlyvisible", "--name", "^TelreVik Connect .+ signature par carte d'identit");
             Thread.Sleep(500);  // the dialog gives the focus to the PIN box once shown
             if (pin != null) Xdotool("type", "--delay", "30", pin);
             Xdotool("key", pin != null ? "Return" : "Escape");
