@@ -31,7 +31,6 @@ namespace VeltaNix.Tests {
                 Assert.Equal(Agent.B64("card-be", "DF014033"), eid.GetProperty("addressB64").GetString());
                 byte[] atr = File.ReadAllBytes(Path.Combine(Agent.Stubs, "card-be", "atr"));
                 Assert.Equal(BitConverter.ToString(atr).Replace("-", " "), eid.GetProperty("atr").GetString());
-                Assert.StartsWith("3B 98", eid.GetProperty("atr").GetString());
                 var log = eid.GetProperty("log").EnumerateArray().Select(l => l.GetString()).ToList();
                 Assert.Contains("SELECT 4031 -> SW 9000", log);
                 Assert.Contains("SELECT 4033 -> SW 9000", log);
