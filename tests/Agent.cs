@@ -87,7 +87,10 @@ namespace VeltaNix.Tests {
             return key.VerifyHash(digest, Convert.FromBase64String(signatureB64), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         }
 
-        public static string B64(string card, string file) => Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Stubs, card, file)));
+        /// <summary>The bytes of FILE in the sample card CARD of stubs/out.</summary>
+        public static byte[] CardFile(string card, string file) => File.ReadAllBytes(Path.Combine(Stubs, card, file));
+
+        public static string B64(string card, string file) => Convert.ToBase64String(CardFile(card, file));
 
         static void Xdotool(params string[] args) {
             using var p = Process.Start(new ProcessStartInfo("xdotool", args));

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -29,7 +28,7 @@ namespace VeltaNix.Tests {
                 Assert.True(eid.GetProperty("ok").GetBoolean());
                 Assert.Equal(Agent.B64("card-be", "DF014031"), eid.GetProperty("identityB64").GetString());
                 Assert.Equal(Agent.B64("card-be", "DF014033"), eid.GetProperty("addressB64").GetString());
-                byte[] atr = File.ReadAllBytes(Path.Combine(Agent.Stubs, "card-be", "atr"));
+                byte[] atr = Agent.CardFile("card-be", "atr");
                 Assert.Equal(BitConverter.ToString(atr).Replace("-", " "), eid.GetProperty("atr").GetString());
                 var log = eid.GetProperty("log").EnumerateArray().Select(l => l.GetString()).ToList();
                 Assert.Contains("SELECT 4031 -> SW 9000", log);
@@ -57,7 +56,7 @@ namespace VeltaNix.Tests {
             using var agent = new Agent("card-be");
             byte[] digest = SHA256.HashData(Encoding.UTF8.GetBytes("contrat"));
             var signed = await agent.Sign(digest, "belpic", "", "1234");
-            byte[] cert = File.ReadAllBytes(Path.Combine(Agent.Stubs, "card-be", "DF005039"));
+            byte[] cert = Agent.CardFile("card-be", "DF005039");
             Assert.True(Agent.Verifies(signed.GetProperty("signatureB64").GetString(), digest, cert));
 
             Assert.Equal("Signature annulée sur le poste.", (await agent.Sign(digest, "belpic", "", null)).GetProperty("error").GetString());

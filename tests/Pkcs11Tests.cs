@@ -34,7 +34,7 @@ namespace VeltaNix.Tests {
             byte[] digest = SHA256.HashData(Encoding.UTF8.GetBytes("contrat"));
             string certId = Convert.ToBase64String(Encoding.ASCII.GetBytes("sign"));
             var signed = await agent.Sign(digest, "pkcs11", certId, "1234");
-            byte[] cert = File.ReadAllBytes(Path.Combine(Agent.Stubs, "card-other", "sign.der"));
+            byte[] cert = Agent.CardFile("card-other", "sign.der");
             Assert.True(Agent.Verifies(signed.GetProperty("signatureB64").GetString(), digest, cert));
 
             Assert.Equal("Code PIN incorrect.", (await agent.Sign(digest, "pkcs11", certId, "9999")).GetProperty("error").GetString());
