@@ -77,18 +77,31 @@ namespace VeltaNix
         /// </summary>
         static T Fn<T>(IntPtr p) { return (T)(object)Marshal.GetDelegateForFunctionPointer(p, typeof(T)); }
 
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_GetFunctionList(out IntPtr list);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_Init(IntPtr args);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_GetSlotList(byte tokenPresent, uint[] slots, ref uint count);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_OpenSession(uint slot, uint flags, IntPtr app, IntPtr notify, out uint session);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_CloseSession(uint session);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_Final(IntPtr args);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_Login(uint session, uint userType, byte[] pin, uint pinLen);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_FindInit(uint session, CK_ATTRIBUTE[] tmpl, uint count);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_Find(uint session, uint[] objects, uint maxCount, out uint count);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_FindFinal(uint session);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_GetAttr(uint session, uint obj, [In, Out] CK_ATTRIBUTE[] tmpl, uint count);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_SignInit(uint session, ref CK_MECHANISM mech, uint key);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         delegate uint D_Sign(uint session, byte[] data, uint dataLen, byte[] sig, ref uint sigLen);
 
         /// <summary>
