@@ -25,7 +25,7 @@ namespace VeltaNix {
       try { Console.OutputEncoding = new UTF8Encoding(false); } catch { }
       for (int i = 0; i < args.Length; i++) {
         string a = args[i].ToLowerInvariant();
-        if ((a == "--port" || a == "-port") && i + 1 < args.Length) { int.TryParse(args[++i], out port); }
+        if ((a == "--port" || a == "-port") && i + 1 < args.Length) { int p; if (int.TryParse(args[++i], out p)) port = p; }
         else if (a == "--dev" || a == "-dev") dev = true;
         else if ((a == "--pkcs11" || a == "-pkcs11") && i + 1 < args.Length) forcedModule = args[++i];
       }
