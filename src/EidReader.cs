@@ -116,9 +116,8 @@ namespace VeltaNix {
             // key reference 82.
             byte[] mse = new byte[] { 0x00, 0x22, 0x41, 0xB6, 0x05, 0x04, 0x80, 0x00, 0x84, 0x82 };
             mse[7] = algo;
-            byte[] apdu = mse;
             byte[] resp = new byte[258]; uint rlen = 258;
-            Check(SCardTransmit(card, ref pci, apdu, (uint)apdu.Length, IntPtr.Zero, resp, ref rlen), "MSE SET");
+            Check(SCardTransmit(card, ref pci, mse, (uint)mse.Length, IntPtr.Zero, resp, ref rlen), "MSE SET");
             // The status word is always the last two bytes of the response, whatever the data
             // length.
             int sw = (resp[rlen - 2] << 8) | resp[rlen - 1];
